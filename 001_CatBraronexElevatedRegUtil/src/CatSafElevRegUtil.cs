@@ -193,11 +193,9 @@ namespace CatBraronexElevatedRegUtil
                             progressBar1.PerformStep();
                             try
                             {
-                                // Parsing happens here first, so a bad port throws before ++i; the
-                                // catch then shows the option and its value as args[i-1] and
-                                // args[i], and the next pass re-reads the bad value as an unknown
-                                // option.
-                                Debugger.Log(5, "SAF", "tcp port " + Convert.ToInt32(args[i + 1]));
+                                // A bad port throws after ++i, so the catch shows the option and
+                                // its value as args[i-1] and args[i].
+                                Debugger.Log(5, "SAF", "tcp port " + args[i + 1]);
                                 braronexKey.SetValue("TcpPort", Convert.ToInt32(args[++i]), RegistryValueKind.DWord);
                             }
                             catch (Exception)

@@ -97,7 +97,7 @@ namespace CatBraronexElevatedRegUtil
                     {
                         offset = oldlog.BaseStream.Length - 1;
                     }
-                    oldlog.BaseStream.Seek(offset, SeekOrigin.End);
+                    oldlog.BaseStream.Seek(-offset, SeekOrigin.End);
                     newlog.Write(oldlog.ReadToEnd());
                     newlog.Flush();
                     newlog.Close();
@@ -176,7 +176,7 @@ namespace CatBraronexElevatedRegUtil
                 try
                 {
                     using (RegistryKey braronexKey = Registry.LocalMachine.OpenSubKey("SOFTWARE")
-                        .OpenSubKey("Jalsavex").OpenSubKey("CatSafService"))
+                        .OpenSubKey("Jalsavex").OpenSubKey("CatBraronex"))
                     {
                         if (braronexKey != null)
                         {
@@ -210,7 +210,7 @@ namespace CatBraronexElevatedRegUtil
                 {
 
                     using (RegistryKey braronexKey = Registry.LocalMachine.OpenSubKey("SOFTWARE")
-                        .OpenSubKey("Jalsavex").OpenSubKey("CatSafService"))
+                        .OpenSubKey("Jalsavex").OpenSubKey("CatBraronex"))
                     {
                         if (braronexKey != null)
                         {
@@ -245,7 +245,7 @@ namespace CatBraronexElevatedRegUtil
                 try
                 {
                     using (RegistryKey braronexKey = Registry.LocalMachine.OpenSubKey("SOFTWARE")
-                        .OpenSubKey("Jalsavex").OpenSubKey("CatSafService"))
+                        .OpenSubKey("Jalsavex").OpenSubKey("CatBraronex"))
                     {
                         if (braronexKey != null)
                         {
@@ -280,15 +280,14 @@ namespace CatBraronexElevatedRegUtil
                 try
                 {
                     using (RegistryKey braronexKey = Registry.LocalMachine.OpenSubKey("SOFTWARE")
-                        .OpenSubKey("Jalsavex").OpenSubKey("CatSafService"))
+                        .OpenSubKey("Jalsavex").OpenSubKey("CatBraronex"))
                     {
                         if (braronexKey != null)
                         {
                             try
                             {
-                                // Read from the CatSafService key, not the CatBraronex key that
-                                // the form writes to. Default is saflecwrapper.log in the system
-                                // directory.
+                                // Read from the CatBraronex key that the form writes to.
+                                // Default is saflecwrapper.log in the system directory.
                                 string logfile = (string)braronexKey.GetValue("LogFile", Environment.SystemDirectory + "\\saflecwrapper.log");
                                 return (Path.GetFullPath(logfile));
                             }
