@@ -48,7 +48,7 @@ namespace Jalsavex.BraronexLib
             OleDbDataReader reader;
             OleDbConnection myConnection;
             Console.WriteLine("Microsoft Access Database Query : " + query);
-            connectionString = @"Provider=Microsoft.Jet.OLEDB.4.0;Data Source='C:\Program Files (x86)\Braronex Systems\SACS\ssMainData.mdb';Persist Security Info=False";
+            connectionString = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source='" + d_db + "';Persist Security Info=False";
             Logger.Log(LogLevel.Info, "Connection: \n{0}" + connectionString);
 
             System.Diagnostics.Debugger.Log(5, "SAF", "connection string=" + connectionString);

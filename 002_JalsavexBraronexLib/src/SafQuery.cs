@@ -62,14 +62,13 @@ namespace Jalsavex.BraronexLib
 			connDataConnection.ConnectionString=rvalue;
 			Console.WriteLine(" Opening Database Connection with [" + maskedValue + "]");
 			Logger.Log(LogLevel.Info, "Opening Database Connection with [" + maskedValue + "]");
-			// A failed Open is only logged, so execution continues and ExecuteReader below throws
-			// on the closed connection instead of returning false.
 			try{
 			 connDataConnection.Open();
 			}
 			catch(Exception ex){
 				Console.WriteLine("Connection failed! - "+ex.Message);
 				Logger.Log(LogLevel.Error, "Connection failed! - " + ex.Message);
+				return false;
 			}
 			Console.WriteLine(" Data Connection - state : "+connDataConnection.State);
 			DbCommand cmdDb = connDataConnection.CreateCommand();
