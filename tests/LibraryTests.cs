@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Jalsavex.BraronexLib;
-using Microsoft.Win32;
 using Mono.Data.Sqlite;
 using Xunit;
 
@@ -40,7 +39,7 @@ namespace BackEnd.Tests
 
         internal static void PointMainDatabaseAt(string database)
         {
-            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Braronex Systems\SACS\Common\Data", "ADO.MainDatabase",
+            SetValue(@"SOFTWARE\Braronex Systems\SACS\Common\Data", "ADO.MainDatabase",
                 "Provider=SQLOLEDB.1;Data Source=" + database + ";User ID=sa;Password=" + Password);
         }
 
@@ -118,11 +117,10 @@ namespace BackEnd.Tests
         {
             string logFile = Path.Combine(NewFolder(), "library.log");
             SetSetting("LogFile", logFile);
-            Logger logger = new Logger();
             SetSetting("FileLogging", 0);
-            logger.logMessage(LogLevel.Info, "while file logging is off");
+            Logger.Log("while file logging is off");
             SetSetting("FileLogging", 1);
-            logger.logMessage(LogLevel.Info, "while file logging is on");
+            Logger.Log("while file logging is on");
 
             Assert.DoesNotContain("while file logging is off", WaitForLog(logFile, "while file logging is on"));
         }
@@ -134,7 +132,7 @@ namespace BackEnd.Tests
             SetSetting("FileLogging", 1);
             string kept = OversizedLog(logFile);
 
-            new Logger().logMessage(LogLevel.Warning, "the new line");
+            Logger.Log(LogLevel.Warning, "the new line");
 
             Assert.StartsWith(kept, WaitForLog(logFile, "the new line"));
         }

@@ -59,7 +59,7 @@ namespace BackEnd.Tests
         {
             string logFile = Path.Combine(NewFolder(), "util.log");
             string kept = OversizedLog(logFile);
-            new CatBraronexElevatedRegUtil.Logger().logMessage(CatBraronexElevatedRegUtil.LogLevel.Info, "the new line");
+            CatBraronexElevatedRegUtil.Logger.Log("the new line");
 
             string log = WaitForLog(logFile, "the new line");
             Assert.StartsWith(kept, log);

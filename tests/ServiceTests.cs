@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Microsoft.Win32;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -20,7 +19,7 @@ namespace BackEnd.Tests
 
         public ServiceTests()
         {
-            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Jalsavex Braronex Database Service",
+            SetValue(@"SYSTEM\CurrentControlSet\Services\Jalsavex Braronex Database Service",
                 "ImagePath", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JalsavexBraronexService.exe"));
             LibraryTests.MakeDatabase();
         }

@@ -47,9 +47,17 @@ namespace BackEnd.Tests
 
         internal static void SetSetting(string name, object value)
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SettingsKey))
+            SetValue(SettingsKey, name, value);
+        }
+
+        // Mono keeps a registry write in memory for a few seconds; Flush saves it at once for the
+        // programs that the tests start.
+        internal static void SetValue(string keyName, string name, object value)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyName))
             {
                 key.SetValue(name, value);
+                key.Flush();
             }
         }
 
