@@ -80,56 +80,54 @@ namespace BackEnd.Tests
             return false;
         }
 
-        [Fact]
-        public void StartedServiceAnswersATableAndClosesOnAnUnknownRequest()
+        // Starts the service with the utility on a port of the test's own, and stops it at the end
+        // even when an assertion fails.
+        private static void WhileStarted(Action<int> test)
         {
             int port = FreePort();
             try
             {
                 RunUtility("-tcpport " + port + " -start");
-                Assert.Equal(Doors, Ask(port, "braronex.req.doors"));
-                Assert.Equal("", Ask(port, "braronex.req.unknown"));
+                test(port);
             }
             finally
             {
                 RunUtility("-stop");
             }
+        }
+
+        [Fact]
+        public void StartedServiceAnswersATableAndClosesOnAnUnknownRequest()
+        {
+            WhileStarted(port =>
+            {
+                Assert.Equal(Doors, Ask(port, "braronex.req.doors"));
+                Assert.Equal("", Ask(port, "braronex.req.unknown"));
+            });
         }
 
         [Fact]
         public void RestartBringsTheServiceBackOnTheNewPort()
         {
-            int port = FreePort();
-            try
+            WhileStarted(port =>
             {
-                RunUtility("-tcpport " + port + " -start");
                 Connect(port).Close();
                 int newPort = FreePort();
                 RunUtility("-tcpport " + newPort + " -restart");
                 Assert.Equal(Doors, Ask(newPort, "braronex.req.doors"));
                 Assert.True(Refused(port));
-            }
-            finally
-            {
-                RunUtility("-stop");
-            }
+            });
         }
 
         [Fact]
         public void StopLeavesThePortClosed()
         {
-            int port = FreePort();
-            try
+            WhileStarted(port =>
             {
-                RunUtility("-tcpport " + port + " -start");
                 Connect(port).Close();
                 RunUtility("-stop");
                 Assert.True(Refused(port));
-            }
-            finally
-            {
-                RunUtility("-stop");
-            }
+            });
         }
     }
 }
