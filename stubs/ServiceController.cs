@@ -18,7 +18,7 @@ namespace System.ServiceProcess
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : System.ComponentModel.Component
     {
         private const int SIGTERM = 15;
 

@@ -24,6 +24,10 @@ namespace CatBraronexElevatedRegUtil
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                service.Dispose();
+            }
             base.Dispose(disposing);
         }
 
@@ -109,7 +113,7 @@ namespace CatBraronexElevatedRegUtil
                 // whole path; writing under HKLM needs the process to be elevated, and a failure
                 // here lands in the outer catch.
                 RegistryKey braronexKey =
-                    Registry.LocalMachine.CreateSubKey("SOFTWARE").CreateSubKey("Jalsavex").CreateSubKey("CatBraronex");
+                    Registry.LocalMachine.CreateSubKey("SOFTWARE\\Jalsavex\\CatBraronex");
 
                 // Opened or created but never written in this method.
                 RegistryKey connections = braronexKey.CreateSubKey("DSS Connections");
@@ -132,23 +136,19 @@ namespace CatBraronexElevatedRegUtil
                             progressBar1.PerformStep();
                             try
                             {
-                                // If the option is last, args[++i] throws, i has already moved
-                                // past the end, and the catch's args[i] then throws too; that
-                                // escapes to the outer catch and skips the remaining options and
-                                // Flush.
+                                // If the option is last, args[++i] throws with i already past
+                                // the end, so the catch shows no value.
                                 braronexKey.SetValue("EventLogging", Convert.ToInt32(args[++i]), RegistryValueKind.DWord);
                             }
                             catch(Exception)
                             {
-                                MessageBox.Show("Could not write EventLogging setting: " + args[i], "Error",
+                                MessageBox.Show("Could not write EventLogging setting: " + args.ElementAtOrDefault(i), "Error",
                                                 MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             }
                             progressBar1.PerformStep();
                             break;
                         case "-logsize":
-                            // args[i + 1] is read before the try, so a trailing "-logsize" throws
-                            // here and goes straight to the outer catch.
-                            Logger.Log(LogLevel.Info, "Braronex.RegUtil [logsize] found as [" + args[i + 1] + "]");
+                            Logger.Log(LogLevel.Info, "Braronex.RegUtil [logsize] found as [" + args.ElementAtOrDefault(i + 1) + "]");
 
                             progressBar1.PerformStep();
                             try
@@ -162,13 +162,13 @@ namespace CatBraronexElevatedRegUtil
                             catch (Exception)
                             {
                                 Logger.Log(LogLevel.Warning, "Braronex.RegUtil [Could not write MaximumLogSize setting]!");
-                                MessageBox.Show("Could not write MaximumLogSize setting: " + args[i], "Error",
+                                MessageBox.Show("Could not write MaximumLogSize setting: " + args.ElementAtOrDefault(i), "Error",
                                                 MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             }
                             progressBar1.PerformStep();
                             break;
                         case "-logfile":
-                            Logger.Log(LogLevel.Info, "Braronex.RegUtil [logfile] " + args[i + 1] + "\n");
+                            Logger.Log(LogLevel.Info, "Braronex.RegUtil [logfile] " + args.ElementAtOrDefault(i + 1) + "\n");
 
                             progressBar1.PerformStep();
 
@@ -188,7 +188,7 @@ namespace CatBraronexElevatedRegUtil
                             progressBar1.PerformStep();
                             break;
                         case "-tcpport":
-                            Logger.Log(LogLevel.Info, "Braronex.RegUtil [tcpport] [" + args[i +1] + "]");
+                            Logger.Log(LogLevel.Info, "Braronex.RegUtil [tcpport] [" + args.ElementAtOrDefault(i + 1) + "]");
 
                             progressBar1.PerformStep();
                             try
@@ -285,6 +285,8 @@ namespace CatBraronexElevatedRegUtil
                 }
                 // Flush forces the written values to disk before the process exits.
                 braronexKey.Flush();
+                connections.Close();
+                braronexKey.Close();
             }
             catch (Exception exception)
             {

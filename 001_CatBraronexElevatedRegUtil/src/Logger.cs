@@ -111,12 +111,15 @@ namespace CatBraronexElevatedRegUtil
                 using (FileStream fs = new FileStream(LogFile, FileMode.Append, FileAccess.Write, FileShare.Read))
                 {
                     StreamWriter sw = new StreamWriter(fs);
-                    // Drains the queue front to back so lines keep their order; the list is not
-                    // locked against concurrent logMessage calls from the UI thread.
-                    while (d_logcache.Count > 0)
+                    // Drains the queue front to back so lines keep their order; the lock keeps out
+                    // concurrent logMessage calls from the UI thread.
+                    lock (d_logcache)
                     {
-                        sw.WriteLine(d_logcache[0]);
-                        d_logcache.RemoveAt(0);
+                        while (d_logcache.Count > 0)
+                        {
+                            sw.WriteLine(d_logcache[0]);
+                            d_logcache.RemoveAt(0);
+                        }
                     }
                     sw.Flush();
                     fs.Flush();
@@ -141,15 +144,24 @@ namespace CatBraronexElevatedRegUtil
         {
             // Queued lines carry local time; the event log entry below is written at once and
             // without the timestamp.
-            this.d_logcache.Add(DateTime.Now + "  " + level + ": " + message);
-
-            try
+            if (LogToFile)
             {
-                EventLog.WriteEntry(Globals.LogSource, message, this.getEventLogType(level));
+                lock (d_logcache)
+                {
+                    this.d_logcache.Add(DateTime.Now + "  " + level + ": " + message);
+                }
             }
-            catch (Exception exception)
+
+            if (LogToWindows)
             {
-                System.Diagnostics.Debugger.Log(5, "SAF", "Failed to log to windows...");
+                try
+                {
+                    EventLog.WriteEntry(Globals.LogSource, message, this.getEventLogType(level));
+                }
+                catch (Exception exception)
+                {
+                    System.Diagnostics.Debugger.Log(5, "SAF", "Failed to log to windows...");
+                }
             }
         }
 
@@ -175,8 +187,7 @@ namespace CatBraronexElevatedRegUtil
             {
                 try
                 {
-                    using (RegistryKey braronexKey = Registry.LocalMachine.OpenSubKey("SOFTWARE")
-                        .OpenSubKey("Jalsavex").OpenSubKey("CatBraronex"))
+                    using (RegistryKey braronexKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Jalsavex\\CatBraronex"))
                     {
                         if (braronexKey != null)
                         {
@@ -209,8 +220,7 @@ namespace CatBraronexElevatedRegUtil
                 try
                 {
 
-                    using (RegistryKey braronexKey = Registry.LocalMachine.OpenSubKey("SOFTWARE")
-                        .OpenSubKey("Jalsavex").OpenSubKey("CatBraronex"))
+                    using (RegistryKey braronexKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Jalsavex\\CatBraronex"))
                     {
                         if (braronexKey != null)
                         {
@@ -244,8 +254,7 @@ namespace CatBraronexElevatedRegUtil
             {
                 try
                 {
-                    using (RegistryKey braronexKey = Registry.LocalMachine.OpenSubKey("SOFTWARE")
-                        .OpenSubKey("Jalsavex").OpenSubKey("CatBraronex"))
+                    using (RegistryKey braronexKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Jalsavex\\CatBraronex"))
                     {
                         if (braronexKey != null)
                         {
@@ -279,8 +288,7 @@ namespace CatBraronexElevatedRegUtil
             {
                 try
                 {
-                    using (RegistryKey braronexKey = Registry.LocalMachine.OpenSubKey("SOFTWARE")
-                        .OpenSubKey("Jalsavex").OpenSubKey("CatBraronex"))
+                    using (RegistryKey braronexKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Jalsavex\\CatBraronex"))
                     {
                         if (braronexKey != null)
                         {
