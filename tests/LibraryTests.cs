@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Jalsavex.BraronexLib;
 using Mono.Data.Sqlite;
@@ -43,7 +42,7 @@ namespace BackEnd.Tests
                 "Provider=SQLOLEDB.1;Data Source=" + database + ";User ID=sa;Password=" + Password);
         }
 
-        private static void Insert(SqliteConnection connection, string table, params object[] values)
+        internal static void Insert(SqliteConnection connection, string table, params object[] values)
         {
             using (SqliteCommand insert = new SqliteCommand(connection))
             {
@@ -74,19 +73,19 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void UnknownRequestsAreRefusedAndCountersAreRetrievedButNotFormatted()
+        public void UnknownRequestsAreRefusedAndCountersAreFormatted()
         {
             string database = MakeDatabase();
             string buf = "untouched";
             Assert.False(new SafQuery().formatRequest("braronex.req.unknown", ref buf));
             Assert.False(new SafMSAccessQuery(database).formatRequest("braronex.req.unknown", ref buf));
-
-            List<string> answer = new List<string>();
-            Assert.True(new SafQuery().retrieveRequest("braronex.req.counters", ref answer));
-            Assert.Equal(new[] { "INT32,STRING,STRING,INT32,INT32,INT32:", "1,S3,Entries,4,5,6" }, answer);
-            Assert.False(new SafQuery().formatRequest("braronex.req.counters", ref buf));
-            Assert.False(new SafMSAccessQuery(database).formatRequest("braronex.req.counters", ref buf));
             Assert.Equal("untouched", buf);
+
+            const string Counters = "braronex.counters:INT32,STRING,STRING,INT32,INT32,INT32:;1,S3,Entries,4,5,6;";
+            Assert.True(new SafQuery().formatRequest("braronex.req.counters", ref buf));
+            Assert.Equal(Counters, buf);
+            Assert.True(new SafMSAccessQuery(database).formatRequest("braronex.req.counters", ref buf));
+            Assert.Equal(Counters, buf);
         }
 
         [Fact]
@@ -94,6 +93,11 @@ namespace BackEnd.Tests
         {
             PointMainDatabaseAt(Path.Combine(NewFolder(), "missing.db"));
             string buf = "";
+            Assert.False(new SafQuery().formatRequest("braronex.req.doors", ref buf));
+
+            // Any other provider gets SqlClient, which takes the string without its Provider.
+            SetValue(@"SOFTWARE\Braronex Systems\SACS\Common\Data", "ADO.MainDatabase",
+                "Provider=SQLNCLI11;Data Source=localhost,1;User ID=sa;Password=" + Password + ";Connect Timeout=1");
             Assert.False(new SafQuery().formatRequest("braronex.req.doors", ref buf));
         }
 

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Mono.Data.Sqlite;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -103,6 +104,26 @@ namespace BackEnd.Tests
             {
                 Assert.Equal(Doors, Ask(port, "braronex.req.doors"));
                 Assert.Equal("", Ask(port, "braronex.req.unknown"));
+            });
+        }
+
+        [Fact]
+        public void ATableOverTwoMegabytesArrivesWhole()
+        {
+            string name = new string('n', 100000);
+            using (SqliteConnection connection = new SqliteConnection("Data Source=" + LibraryTests.MakeDatabase()))
+            {
+                connection.Open();
+                for (int door = 2; door <= 25; door++)
+                {
+                    LibraryTests.Insert(connection, "ssDoors", door, "S", name, 2, 3, 4, 5, null);
+                }
+            }
+            WhileStarted(port =>
+            {
+                string reply = Ask(port, "braronex.req.doors");
+                Assert.StartsWith(Doors.Replace(":end_of_query", "2,S,"), reply);
+                Assert.EndsWith(";25,S," + name + ",2,3,4,5,;:end_of_query", reply);
             });
         }
 

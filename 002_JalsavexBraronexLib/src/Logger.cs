@@ -18,7 +18,7 @@ namespace Jalsavex.BraronexLib
   public class Logger
   {
     //Static logger instance
-    private static Logger d_logger = null;
+    private static Logger d_logger = new Logger();
     //Timer that flushes the log cache to file
     private Timer d_flushtimer = null;
 
@@ -89,10 +89,13 @@ namespace Jalsavex.BraronexLib
           using (FileStream log = new FileStream(LogFile, FileMode.Append, FileAccess.Write, FileShare.Read))
           {
             StreamWriter file = new StreamWriter(log);
-            while (d_logcache.Count > 0)
+            lock (d_logcache)
             {
-              file.WriteLine(d_logcache[0]);
-              d_logcache.RemoveAt(0);
+              while (d_logcache.Count > 0)
+              {
+                file.WriteLine(d_logcache[0]);
+                d_logcache.RemoveAt(0);
+              }
             }
             file.Flush();
             log.Flush();
@@ -118,7 +121,7 @@ namespace Jalsavex.BraronexLib
     {
       if (LogToFile)
       {
-        d_logcache.Add(DateTime.Now.ToString() + "  " + level.ToString() + ": " + message);
+        lock (d_logcache) { d_logcache.Add(DateTime.Now.ToString() + "  " + level.ToString() + ": " + message); }
       }
       if (LogToWindows)
       {
@@ -155,8 +158,7 @@ namespace Jalsavex.BraronexLib
         try
         {
           using (RegistryKey key =
-              Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey(
-              "Jalsavex").OpenSubKey("CatBraronex"))
+              Registry.LocalMachine.OpenSubKey("SOFTWARE\\Jalsavex\\CatBraronex"))
           {
             if (key != null)
             {
@@ -178,8 +180,7 @@ namespace Jalsavex.BraronexLib
         try
         {
           using (RegistryKey key =
-              Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey(
-              "Jalsavex").OpenSubKey("CatBraronex"))
+              Registry.LocalMachine.OpenSubKey("SOFTWARE\\Jalsavex\\CatBraronex"))
           {
             if (key != null)
             {
@@ -201,8 +202,7 @@ namespace Jalsavex.BraronexLib
         try
         {
           using (RegistryKey key =
-              Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey(
-              "Jalsavex").OpenSubKey("CatBraronex"))
+              Registry.LocalMachine.OpenSubKey("SOFTWARE\\Jalsavex\\CatBraronex"))
           {
             if (key != null)
             {
@@ -225,8 +225,7 @@ namespace Jalsavex.BraronexLib
         try
         {
           using (RegistryKey key =
-              Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey(
-              "Jalsavex").OpenSubKey("CatBraronex"))
+              Registry.LocalMachine.OpenSubKey("SOFTWARE\\Jalsavex\\CatBraronex"))
           {
             if (key != null)
             {

@@ -70,7 +70,15 @@ namespace Jalsavex.BraronexLib
             Console.WriteLine("MyConn - state : " + myConnection.State);
             OleDbCommand myCommand = new OleDbCommand(query, myConnection);
 
-            reader = myCommand.ExecuteReader();
+            try
+            {
+                reader = myCommand.ExecuteReader();
+            }
+            catch
+            {
+                myConnection.Close();
+                throw;
+            }
             String q;
             int j;
             // A count mismatch is only logged and the query still runs. If rowdef is longer than
@@ -94,7 +102,7 @@ namespace Jalsavex.BraronexLib
 
             try
             {
-                Console.WriteLine("Rowdef.count + ", rowdef.Count);
+                Console.WriteLine("Rowdef.count {0}", rowdef.Count);
                 q = "";
                 // The header lists one type per rowdef entry, joined by commas and ended with ':'.
                 // For doors this gives "INT32,STRING,STRING,INT32,INT32,INT32,INT32,INT32:".
@@ -364,8 +372,7 @@ namespace Jalsavex.BraronexLib
                 Console.WriteLine("retrieve request failed for " + request);
                 return (false);
             }
-            // Only requests listed below produce a reply. A request that retrieveRequest accepts
-            // but that has no branch here still returns false after its query has run.
+            // Only requests listed below produce a reply.
             if (request == "braronex.req.doors")
             {
                 buf = "braronex.doors:";
@@ -407,6 +414,17 @@ namespace Jalsavex.BraronexLib
                 foreach (var i in list)
                 {
                     Console.WriteLine("Controller : " + i);
+                    buf = buf + i; // Add record..
+                    buf = buf + ";";
+                }
+                return (true);
+            }
+            else if (request == "braronex.req.counters")
+            {
+                buf = "braronex.counters:";
+                foreach (var i in list)
+                {
+                    Console.WriteLine("Counter : " + i);
                     buf = buf + i; // Add record..
                     buf = buf + ";";
                 }

@@ -24,9 +24,10 @@ namespace Jalsavex.BraronexLib
 		public bool getQuery(string query, ref List<SafDbType> rowdef, ref List<string> answer)
 		{
 			RegistryKey rk;
-			rk=Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey("Braronex Systems").OpenSubKey("SACS").OpenSubKey("Common").OpenSubKey("Data");
+			rk=Registry.LocalMachine.OpenSubKey("SOFTWARE\\Braronex Systems\\SACS\\Common\\Data");
 
 			String rvalue = (String)rk.GetValue("ADO.MainDatabase");
+			rk.Close();
 			string maskedValue = maskConnectionString(rvalue);
             Logger.Log(LogLevel.Info, "Database connection string read from registry - '" + maskedValue + "'");
 	
@@ -59,6 +60,8 @@ namespace Jalsavex.BraronexLib
 			// This is the connection actually used; the one created in the try block above is
 			// never assigned a connection string or opened.
 			DbConnection connDataConnection=fb.CreateConnection();
+			// SqlClient takes no provider keyword, so it gets the string without it.
+			if (fb is System.Data.SqlClient.SqlClientFactory) { sb.Remove("provider"); rvalue = sb.ConnectionString; }
 			connDataConnection.ConnectionString=rvalue;
 			Console.WriteLine(" Opening Database Connection with [" + maskedValue + "]");
 			Logger.Log(LogLevel.Info, "Opening Database Connection with [" + maskedValue + "]");
@@ -73,7 +76,14 @@ namespace Jalsavex.BraronexLib
 			Console.WriteLine(" Data Connection - state : "+connDataConnection.State);
 			DbCommand cmdDb = connDataConnection.CreateCommand();
 			cmdDb.CommandText = query;
-			DbDataReader reader = cmdDb.ExecuteReader();
+			DbDataReader reader;
+			try{
+				reader = cmdDb.ExecuteReader();
+			}
+			catch{
+				connDataConnection.Close();
+				throw;
+			}
 
 				// A column-count mismatch is logged but not fatal: rows are still read using
 				// rowdef positions, so extra table columns are dropped and missing ones make
@@ -94,7 +104,7 @@ namespace Jalsavex.BraronexLib
 				return false;
 			}
 
-			Console.WriteLine("Rowdef.count + ",rowdef.Count);
+			Console.WriteLine("Rowdef.count {0}",rowdef.Count);
 			//output row definition to answer as a string						
 			string temprow = "";
 			// The first entry of answer is always this type header, e.g. [SafInt32, SafString,
@@ -330,8 +340,6 @@ namespace Jalsavex.BraronexLib
 			Console.WriteLine("SafQuery - formatting request "+request);
 			List<string> answer=new List<string>();
 			string temp;
-			// Counters can be retrieved but formatRequest has no branch for them, so that request
-			// reaches the final else and returns false after the query runs.
 			if(retrieveRequest(request,ref answer) == false){
                 Logger.Log(LogLevel.Warning, "FormatRequest: failed to retrieve request - " + request);
 				return false;
@@ -373,6 +381,16 @@ namespace Jalsavex.BraronexLib
 					  buf="braronex.controllers:";
 					  foreach(string row in answer){
 						Console.WriteLine("Controller : "+row);
+						temp = row;
+						buf += temp;
+						buf += ";";
+					  }
+				    return true ;
+				   }
+				    else if(request=="braronex.req.counters"){
+					  buf="braronex.counters:";
+					  foreach(string row in answer){
+						Console.WriteLine("Counter : "+row);
 						temp = row;
 						buf += temp;
 						buf += ";";

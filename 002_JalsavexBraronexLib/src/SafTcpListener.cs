@@ -40,11 +40,18 @@ namespace Jalsavex.BraronexLib
 
     public void DisplayTimeEvent(Object source, ElapsedEventArgs e)
     {
-      Console.Write("\r{0}", DateTime.Now);
-      pollConnectionRequests();
+      // A tick that comes while another one still serves a client leaves the listener to it.
+      if (!System.Threading.Monitor.TryEnter(d_listener)) { return; }
+      try
+      {
+        Console.Write("\r{0}", DateTime.Now);
+        pollConnectionRequests();
+      }
+      finally { System.Threading.Monitor.Exit(d_listener); }
     }
     public void pollConnectionRequests()
     {
+      Socket s = null;
       try
       {
         if (!d_listener.Pending())
@@ -64,7 +71,7 @@ namespace Jalsavex.BraronexLib
 
         SafQuery query = new SafQuery();
 
-        Socket s = d_listener.AcceptSocket();
+        s = d_listener.AcceptSocket();
         Console.WriteLine(" ");
         Console.WriteLine("----------------------------------------------");
         Console.WriteLine("[" + DateTime.Now.ToString() + "] Connection accepted from " + s.RemoteEndPoint);
@@ -139,7 +146,7 @@ namespace Jalsavex.BraronexLib
                 end = numberOfBytes;
               }
 
-              if (i > 500)
+              if (i > numPackets)
               {
                 Logger.Log(LogLevel.Error," TcpListener - unending loop. Breaking!");
                 break;
@@ -160,7 +167,7 @@ namespace Jalsavex.BraronexLib
       }
       finally
       {
-
+        if (s != null) { s.Close(); }
       }
     }
   }
