@@ -19,8 +19,7 @@ namespace Jalsavex.BraronexService
     protected override void OnStart(string[] args)
     {
       using (RegistryKey key =
-          Registry.LocalMachine.OpenSubKey("SOFTWARE").OpenSubKey(
-          "Jalsavex").OpenSubKey("CatBraronex"))
+          Registry.LocalMachine.OpenSubKey("SOFTWARE\\Jalsavex\\CatBraronex"))
       {
         d_listener = new SafTcpListener((int)key.GetValue("TcpPort"));
       }

@@ -47,14 +47,12 @@ namespace Jalsavex.BraronexLib
     //Static Log method
     public static void Log(String message)
     {
-      if (d_logger == null) { d_logger = new Logger(); }
       d_logger.logMessage(LogLevel.Info, message);
     }
 
     //Static Log method
     public static void Log(LogLevel level, String message)
     {
-      if (d_logger == null) { d_logger = new Logger(); }
       d_logger.logMessage(level, message);
     }
 

@@ -162,7 +162,6 @@ namespace Jalsavex.BraronexLib
 
         Logger.Log(LogLevel.Info," -- Closing connection -- ");
         Console.WriteLine("Closing socket....");
-        s.Close();
         return;
       }
       finally
