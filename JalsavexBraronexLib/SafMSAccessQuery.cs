@@ -79,13 +79,12 @@ namespace Jalsavex.BraronexLib
                 myConnection.Close();
                 throw;
             }
-            String q;
+            String temprow;
             int j;
             // A count mismatch is only logged and the query still runs. If rowdef is longer than
             // the table, reading the extra column throws, and the outer catch turns that into
             // false.
-            bool fieldsMatch = (reader.FieldCount == rowdef.Count);
-            if (!fieldsMatch)
+            if (reader.FieldCount != rowdef.Count)
             {
                 Logger.Log(LogLevel.Warning, "BraronexTcpListner - Error: - driver fields " + rowdef.Count + " are different from database table fields " + reader.FieldCount.ToString());
                 System.Diagnostics.Debugger.Log(5, "SAF", "SafMSAccess - driver fields are different from table fields");
@@ -103,30 +102,30 @@ namespace Jalsavex.BraronexLib
             try
             {
                 Console.WriteLine("Rowdef.count {0}", rowdef.Count);
-                q = "";
+                temprow = "";
                 // The header lists one type per rowdef entry, joined by commas and ended with ':'.
                 // For doors this gives "INT32,STRING,STRING,INT32,INT32,INT32,INT32,INT32:".
                 for (int f = 0; f < rowdef.Count; f++)
                 {
                     if (f > 0)
                     {
-                        q += ",";
+                        temprow += ",";
                     }
                     if (rowdef[f] == SafDbType.SafInt32)
                     {
-                        q += "INT32";
+                        temprow += "INT32";
                     }
                     else if (rowdef[f] == SafDbType.SafString)
                     {
-                        q += "STRING";
+                        temprow += "STRING";
                     }
                     else
                     {
-                        q += "DONOTUSE";
+                        temprow += "DONOTUSE";
                     }
                 }
-                q += ":";
-                answer.Add(q);
+                temprow += ":";
+                answer.Add(temprow);
                 Console.WriteLine("Number of records to read " + rowdef.Count);
                 Logger.Log(LogLevel.Info, "Number of records to read " + rowdef.Count);
                 // Each record becomes one line with exactly rowdef.Count values, so a line always
@@ -134,14 +133,14 @@ namespace Jalsavex.BraronexLib
                 while (reader.Read())
                 {
                     Console.WriteLine("Reading>>");
-                    q = "";
+                    temprow = "";
                     for (j = 0; j < rowdef.Count; j++)
                     {
                         if (rowdef[j] == SafDbType.SafInt32)
                         {
                             try
                             {
-                                q = q + reader.GetInt32(j);
+                                temprow = temprow + reader.GetInt32(j);
                             } catch (InvalidCastException e) // if you query a null row (often leftover config)..
                             {
                                 Console.WriteLine("Invalid int32 cast caught...empty field at" + j + e.Message);
@@ -152,7 +151,7 @@ namespace Jalsavex.BraronexLib
                         {
                             try
                             {
-                                q += reader.GetString(j);
+                                temprow += reader.GetString(j);
                             }
                             catch (InvalidCastException e) // if you query a null row (often leftover config)..
                             {
@@ -164,10 +163,10 @@ namespace Jalsavex.BraronexLib
                         // every value at its header position.
                         if (j < (rowdef.Count - 1))
                         {
-                            q += ",";
+                            temprow += ",";
                         }
                     }
-                    answer.Add(q);
+                    answer.Add(temprow);
                 }
             }
             catch
@@ -364,9 +363,9 @@ namespace Jalsavex.BraronexLib
             System.Diagnostics.Debugger.Log(5, "SAF", "SafMSAccessQuery - formatting request " + request);
             Console.WriteLine("SafMSAccessQuery - formatting request " + request);
 
-            List<string> list = new List<string>();
+            List<string> answer = new List<string>();
             // On failure, the partly filled list is discarded and buf keeps its previous value.
-            if (!retrieveRequest(request, ref list))
+            if (!retrieveRequest(request, ref answer))
             {
                 System.Diagnostics.Debugger.Log(5, "SAF", "retrieve request failed for " + request);
                 Console.WriteLine("retrieve request failed for " + request);
@@ -376,10 +375,10 @@ namespace Jalsavex.BraronexLib
             if (request == "braronex.req.doors")
             {
                 buf = "braronex.doors:";
-                foreach (var i in list)
+                foreach (var row in answer)
                 {
-                    Console.WriteLine("Door : " + i);
-                    buf = buf + i; // Add record..
+                    Console.WriteLine("Door : " + row);
+                    buf = buf + row; // Add record..
                     // Every record, including the last one, ends with ';', so an empty table gives
                     // "braronex.doors:<header>:;".
                     buf = buf + ";";
@@ -389,10 +388,10 @@ namespace Jalsavex.BraronexLib
             else if (request == "braronex.req.readers")
             {
                 buf = "braronex.readers:";
-                foreach (var i in list)
+                foreach (var row in answer)
                 {
-                    Console.WriteLine("Reader : " + i);
-                    buf = buf + i; // Add record..
+                    Console.WriteLine("Reader : " + row);
+                    buf = buf + row; // Add record..
                     buf = buf + ";";
                 }
                 return (true);
@@ -400,10 +399,10 @@ namespace Jalsavex.BraronexLib
             else if (request == "braronex.req.tagholders")
             {
                 buf = "braronex.tagholders:";
-                foreach (var i in list)
+                foreach (var row in answer)
                 {
-                    Console.WriteLine("Tagholder : " + i);
-                    buf = buf + i; // Add record..
+                    Console.WriteLine("Tagholder : " + row);
+                    buf = buf + row; // Add record..
                     buf = buf + ";";
                 }
                 return (true);
@@ -411,10 +410,10 @@ namespace Jalsavex.BraronexLib
             else if (request == "braronex.req.controllers")
             {
                 buf = "braronex.controllers:";
-                foreach (var i in list)
+                foreach (var row in answer)
                 {
-                    Console.WriteLine("Controller : " + i);
-                    buf = buf + i; // Add record..
+                    Console.WriteLine("Controller : " + row);
+                    buf = buf + row; // Add record..
                     buf = buf + ";";
                 }
                 return (true);
@@ -422,10 +421,10 @@ namespace Jalsavex.BraronexLib
             else if (request == "braronex.req.counters")
             {
                 buf = "braronex.counters:";
-                foreach (var i in list)
+                foreach (var row in answer)
                 {
-                    Console.WriteLine("Counter : " + i);
-                    buf = buf + i; // Add record..
+                    Console.WriteLine("Counter : " + row);
+                    buf = buf + row; // Add record..
                     buf = buf + ";";
                 }
                 return (true);
@@ -433,10 +432,10 @@ namespace Jalsavex.BraronexLib
             else if (request == "braronex.req.inputs")
             {
                 buf = "braronex.inputs:";
-                foreach (var i in list)
+                foreach (var row in answer)
                 {
-                    Console.WriteLine("Input : " + i);
-                    buf = buf + i; // Add record..
+                    Console.WriteLine("Input : " + row);
+                    buf = buf + row; // Add record..
                     buf = buf + ";";
                 }
                 return (true);
@@ -444,10 +443,10 @@ namespace Jalsavex.BraronexLib
             else if (request == "braronex.req.outputs")
             {
                 buf = "braronex.outputs:";
-                foreach (var i in list)
+                foreach (var row in answer)
                 {
-                    Console.WriteLine("Output : " + i);
-                    buf = buf + i; // Add record..
+                    Console.WriteLine("Output : " + row);
+                    buf = buf + row; // Add record..
                     buf = buf + ";";
                 }
                 return (true);
@@ -455,10 +454,10 @@ namespace Jalsavex.BraronexLib
             else if (request == "braronex.req.zones")
             {
                 buf = "braronex.zones:";
-                foreach (var i in list)
+                foreach (var row in answer)
                 {
-                    Console.WriteLine("Zone : " + i);
-                    buf = buf + i; // Add record..
+                    Console.WriteLine("Zone : " + row);
+                    buf = buf + row; // Add record..
                     buf = buf + ";";
                 }
                 return (true);
@@ -467,10 +466,10 @@ namespace Jalsavex.BraronexLib
             {
                 Console.WriteLine("request found as [companies]");
                 buf = "braronex.companies:";
-                foreach (var i in list)
+                foreach (var row in answer)
                 {
-                    Console.WriteLine("Company : " + i);
-                    buf = buf + i; // Add record..
+                    Console.WriteLine("Company : " + row);
+                    buf = buf + row; // Add record..
                     buf = buf + ";";
                 }
                 Console.WriteLine("About to exit formatQuery...");
@@ -479,10 +478,10 @@ namespace Jalsavex.BraronexLib
             else if (request == "braronex.req.departments")
             {
                 buf = "braronex.departments:";
-                foreach (var i in list)
+                foreach (var row in answer)
                 {
-                    Console.WriteLine("Department : " + i);
-                    buf = buf + i; // Add record..
+                    Console.WriteLine("Department : " + row);
+                    buf = buf + row; // Add record..
                     buf = buf + ";";
                 }
                 return (true);
@@ -490,10 +489,10 @@ namespace Jalsavex.BraronexLib
             else if (request == "braronex.req.tags")
             {
                 buf = "braronex.tags:";
-                foreach (var i in list)
+                foreach (var row in answer)
                 {
-                    Console.WriteLine("Tag : " + i);
-                    buf = buf + i; // Add record..
+                    Console.WriteLine("Tag : " + row);
+                    buf = buf + row; // Add record..
                     buf = buf + ";";
                 }
                 return (true);

@@ -339,7 +339,6 @@ namespace Jalsavex.BraronexLib
 		public bool formatRequest(string request,ref string buf){
 			Console.WriteLine("SafQuery - formatting request "+request);
 			List<string> answer=new List<string>();
-			string temp;
 			if(retrieveRequest(request,ref answer) == false){
                 Logger.Log(LogLevel.Warning, "FormatRequest: failed to retrieve request - " + request);
 				return false;
@@ -349,10 +348,9 @@ namespace Jalsavex.BraronexLib
 				      buf="braronex.doors:";
 					  foreach(string row in answer) {
 						Console.WriteLine("Door : "+row);
-						temp = row;
 						// String concatenation copies buf on every row, so the cost grows with the
 						// square of the table size.
-						buf += temp;
+						buf += row;
 						buf += ";";
 						}
 					return true;
@@ -361,8 +359,7 @@ namespace Jalsavex.BraronexLib
 				     buf="braronex.readers:";
 					  foreach(string row in answer){
 						 Console.WriteLine("Reader : "+row);
-						temp = row;
-						buf += temp;
+						buf += row;
 						buf += ";";
 						}
 					 return true;
@@ -371,8 +368,7 @@ namespace Jalsavex.BraronexLib
 					   buf="braronex.tagholders:";
 					   foreach(string row in answer){
 						 Console.WriteLine("Tagholder : "+row);
-						temp = row;
-						buf += temp;
+						buf += row;
 						buf += ";";
 					   }
 				     return true;
@@ -381,8 +377,7 @@ namespace Jalsavex.BraronexLib
 					  buf="braronex.controllers:";
 					  foreach(string row in answer){
 						Console.WriteLine("Controller : "+row);
-						temp = row;
-						buf += temp;
+						buf += row;
 						buf += ";";
 					  }
 				    return true ;
@@ -391,8 +386,7 @@ namespace Jalsavex.BraronexLib
 					  buf="braronex.counters:";
 					  foreach(string row in answer){
 						Console.WriteLine("Counter : "+row);
-						temp = row;
-						buf += temp;
+						buf += row;
 						buf += ";";
 					  }
 				    return true ;
@@ -401,8 +395,7 @@ namespace Jalsavex.BraronexLib
 					   buf="braronex.inputs:";
 					   foreach(string row in answer){
 						 Console.WriteLine("Input : "+row);
-						temp = row;
-						buf += temp;
+						buf += row;
 						buf += ";";
 					   }
 				      return true;	
@@ -411,8 +404,7 @@ namespace Jalsavex.BraronexLib
 						buf="braronex.outputs:";
 						foreach(string row in answer){
 						Console.WriteLine("Output : "+row);
-						temp = row;
-						buf += temp;
+						buf += row;
 						buf += ";";
 						}
 						return true;
@@ -421,8 +413,7 @@ namespace Jalsavex.BraronexLib
 						buf="braronex.zones:";
 						foreach(string row in answer){
 						Console.WriteLine("Zone : "+row);
-						temp = row;
-						buf += temp;
+						buf += row;
 						buf += ";";
 						}
 						return true ;
@@ -432,8 +423,7 @@ namespace Jalsavex.BraronexLib
 						buf="braronex.companies:";
 						foreach(string row in answer){
 						Console.WriteLine("Company : "+row);
-						temp = row;
-						buf += temp;
+						buf += row;
 						buf += ";";
 						}
 						Console.WriteLine("About to exit formatQuery...");
@@ -443,8 +433,7 @@ namespace Jalsavex.BraronexLib
 						buf="braronex.departments:";
 						foreach(string row in answer){
 						Console.WriteLine("Department : "+row);
-						temp = row;
-						buf += temp;
+						buf += row;
 						buf += ";";
 						}
 						return true;
@@ -454,8 +443,7 @@ namespace Jalsavex.BraronexLib
 						buf="braronex.tags:";
 						foreach(string row in answer){
 						Console.WriteLine("Tag : "+row);
-						temp = row;
-						buf += temp;
+						buf += row;
 						buf += ";";
 						}
 						return true ;
