@@ -81,12 +81,12 @@ namespace CatBraronexElevatedRegUtil
                 if ((logfileinfo.Exists) && (logfileinfo.Length > (MaximumLogFileSize * 1024 * 1024)))
                 {
                     // Make backup of log
-                    string olddir = LogFile + ".bak";
-                    File.Delete(olddir);
-                    File.Move(LogFile, olddir);
+                    string backupfile = LogFile + ".bak";
+                    File.Delete(backupfile);
+                    File.Move(LogFile, backupfile);
 
                     // Reduce log size
-                    StreamReader oldlog = File.OpenText(olddir);
+                    StreamReader oldlog = File.OpenText(backupfile);
                     StreamWriter newlog = File.CreateText(LogFile);
 
                     // Keeps roughly the last 80% of the limit, for 10 MB the final 8,388,608
@@ -104,7 +104,7 @@ namespace CatBraronexElevatedRegUtil
                     oldlog.Close();
 
                     // Delete the backup
-                    File.Delete(olddir);
+                    File.Delete(backupfile);
                 }
 
                 // FileShare.Read lets other readers open the log while it is being appended to.

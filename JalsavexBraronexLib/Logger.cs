@@ -160,9 +160,9 @@ namespace Jalsavex.BraronexLib
           {
             if (key != null)
             {
-              int temp = (int)key.GetValue("MaximumLogSize", 10);
-              if (temp < 1) { temp = 1; }
-              return temp;
+              int maxlogsize = (int)key.GetValue("MaximumLogSize", 10);
+              if (maxlogsize < 1) { maxlogsize = 1; }
+              return maxlogsize;
             }
             return 10;
           }
@@ -182,8 +182,8 @@ namespace Jalsavex.BraronexLib
           {
             if (key != null)
             {
-              int temp = (int)key.GetValue("EventLogging", 0);
-              if (temp != 0) { return true; }
+              int logging = (int)key.GetValue("EventLogging", 0);
+              if (logging != 0) { return true; }
               return false;
             }
             return false;
@@ -204,8 +204,8 @@ namespace Jalsavex.BraronexLib
           {
             if (key != null)
             {
-              int temp = (int)key.GetValue("FileLogging", 1);
-              if (temp != 0) { return true; }
+              int logging = (int)key.GetValue("FileLogging", 1);
+              if (logging != 0) { return true; }
               return false;
             }
             return true;
