@@ -221,12 +221,12 @@ namespace CatBraronexElevatedRegUtil
                                     service.Start();
                                 }
                             }
-                            catch (Exception dcomCheckException)
+                            catch (Exception serviceException)
                             {
                                 StringBuilder sb = new StringBuilder();
-                                sb.AppendLine(dcomCheckException.StackTrace);
+                                sb.AppendLine(serviceException.StackTrace);
                                 Debugger.Log(5, "SAF", sb.ToString());
-                                MessageBox.Show("Unable to start the service. " + dcomCheckException.Message, "Warning",
+                                MessageBox.Show("Unable to start the service. " + serviceException.Message, "Warning",
                                                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             }
                             progressBar1.PerformStep();
@@ -243,9 +243,9 @@ namespace CatBraronexElevatedRegUtil
                                     service.Stop();
                                 }
                             }
-                            catch (Exception dcomCheckException)
+                            catch (Exception serviceException)
                             {
-                               MessageBox.Show("Unable to stop the service. " + dcomCheckException.Message, "Warning",
+                               MessageBox.Show("Unable to stop the service. " + serviceException.Message, "Warning",
                                                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             }
                             progressBar1.PerformStep();
@@ -273,9 +273,9 @@ namespace CatBraronexElevatedRegUtil
                                     service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
                                 }
                             }
-                            catch (Exception dcomCheckException)
+                            catch (Exception serviceException)
                             {
-                                MessageBox.Show("Unable to restart the service. " + dcomCheckException.Message, "Warning",
+                                MessageBox.Show("Unable to restart the service. " + serviceException.Message, "Warning",
                                                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             }
                             break;

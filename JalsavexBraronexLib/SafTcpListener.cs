@@ -97,7 +97,7 @@ namespace Jalsavex.BraronexLib
           ASCIIEncoding asen = new ASCIIEncoding();
           int tcpPacketSize = 4096;
           int numberOfBytes = asen.GetByteCount(tableOut);
-          int numPackets = asen.GetByteCount(tableOut) / tcpPacketSize + 2;
+          int numPackets = numberOfBytes / tcpPacketSize + 2;
           Console.WriteLine(" [SENDING TABLE] [" + recv + "][table size " + numberOfBytes + "][tcp packets [" + tcpPacketSize + "][" + numPackets + "]");
           Logger.Log(LogLevel.Info, " [SENDING TABLE] [" + recv + "][table size " + numberOfBytes + "][tcp packets [" + tcpPacketSize + "][" + numPackets + "]");
 
@@ -153,10 +153,10 @@ namespace Jalsavex.BraronexLib
               }
             }
 
-            String test = ":end_of_query";
+            String endOfQuery = ":end_of_query";
          
-            Logger.Log(LogLevel.Info," Sending END packet [%s]" + test);
-            s.Send(asen.GetBytes(test));
+            Logger.Log(LogLevel.Info," Sending END packet [%s]" + endOfQuery);
+            s.Send(asen.GetBytes(endOfQuery));
           }
         }
 
